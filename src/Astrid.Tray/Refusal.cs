@@ -1,0 +1,4 @@
+namespace Astrid.Tray;
+
+/// <summary>Why something was refused.</summary>
+internal enum Refusal { Locked, SignedOut }
