@@ -111,7 +111,7 @@ internal sealed class ApiClient : IDisposable
     /// own folder name, null for a loose file.</summary>
     public async Task<UploadOutcome> UploadDocumentAsync(string path, string source, string? relativePath)
     {
-        await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var form = new MultipartFormDataContent
         {
             { new StreamContent(file), "file", Path.GetFileName(path) },
@@ -246,7 +246,7 @@ internal sealed class ApiClient : IDisposable
             {
                 // Only to tell the two refusals apart.
                 var body = await response.Content.ReadAsStringAsync(cancellationToken);
-                Refused?.Invoke(body.Contains("\"locked\"", StringComparison.Ordinal) ? Refusal.Locked : Refusal.Gone);
+                Refused?.Invoke(body.Contains("\"locked\"", StringComparison.Ordinal) ? Refusal.Locked : Refusal.SignedOut);
             }
             return response;
         }

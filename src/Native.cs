@@ -11,9 +11,9 @@ static partial class Native
         public uint Time;
     }
 
-    [LibraryImport("user32.dll")]
+    [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetLastInputInfo(ref LASTINPUTINFO info);
+    private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
 
     /// <summary>
     /// How long the laptop has had no keyboard or mouse input.
@@ -32,7 +32,7 @@ static partial class Native
         return unchecked((uint)Environment.TickCount - info.Time) / 1000.0;
     }
 
-    [LibraryImport("user32.dll")]
+    [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static partial bool DestroyIcon(nint handle);
+    internal static extern bool DestroyIcon(nint handle);
 }

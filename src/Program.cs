@@ -8,6 +8,47 @@ using Astrid.Tray;
 
 namespace Astrid.Tray;
 
+/// <summary>Starts the tray once per user: a second launch asks the running one to open the chat and ends.</summary>
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        bool restart = args.Contains("--restart");
+        using var toggle = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Astrid.Tray.Toggle", out bool first);
+        if (!first && !restart)
+        {
+            toggle.Set();
+            return;
+        }
+
+        // As ApplicationConfiguration.Initialize does; net48 has no SetHighDpiMode.
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        bool offerLock = args.Contains("--offer-lock");
+        var config = TrayConfig.Load();
+        if (config is null)
+        {
+            using var setup = new SetupForm(null, Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!);
+            if (setup.ShowDialog() != DialogResult.OK) return;
+            config = setup.Config!;
+            offerLock = setup.SignedInWithCode;
+        }
+        Application.Run(new TrayContext(config, offerLock));
+    }
+}
+
+/// <summary>Polyfill's Environment.ProcessPath is the host (mono-sgen) under Mono, where a restart must start this
+/// program's own .exe; on Windows the two are the same file.</summary>
+static class ProgramPath
+{
+    extension(Environment)
+    {
+        public static string? ProcessPath => typeof(Program).Assembly.Location;
+    }
+}
+
 /// <summary>
 /// Sits in the notification area, holds Astrid's event stream and shows nudges that need a
 /// notification of their own.
@@ -382,7 +423,6 @@ sealed class TrayContext : ApplicationContext
         using var dialog = new FolderBrowserDialog
         {
             Description = Strings.T("Files you put in this folder go to Astrid, which files them in SharePoint."),
-            UseDescriptionForTitle = true,
             SelectedPath = _folders.Settings.DropFolder,
             ShowNewFolderButton = true,
         };
@@ -397,7 +437,6 @@ sealed class TrayContext : ApplicationContext
         using var dialog = new FolderBrowserDialog
         {
             Description = Strings.T("Astrid goes through this folder and its subfolders once and files the PDFs, photos, Word and Excel files in SharePoint. The files stay where they are."),
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
         };
         if (dialog.ShowDialog() != DialogResult.OK || dialog.SelectedPath.Length == 0) return;
@@ -542,7 +581,7 @@ sealed class TrayContext : ApplicationContext
         _icon.Text = text.Length > 127 ? text[..127] : text;
     }
 
-    Task ReportPresenceAsync() => Safe(() => _api.ReportPresenceAsync(Native.IdleSeconds(), _locked));
+    Task ReportPresenceAsync() => Safe(() => _api.ReportPresenceAsync((int)Native.IdleSeconds(), _locked));
 
     void OpenInBrowser() =>
         Process.Start(new ProcessStartInfo(_config.ServerUrl.TrimEnd('/') + "/app/") { UseShellExecute = true });

@@ -41,6 +41,8 @@ internal sealed class SetupForm : Form
             _status,
             _send, _signIn, _connect, _newCode, _otherAddress, _useToken, _useEmail,
             ]);
+        // Mono sizes a TopDown FlowLayoutPanel as if no Label wrapped, which cuts off the last link.
+        if (Type.GetType("Mono.Runtime") is not null) layout.Padding = new Padding(0, 0, 0, 48);
         Controls.Add(layout);
 
         Step(_email);

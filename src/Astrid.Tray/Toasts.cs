@@ -9,8 +9,8 @@ internal static partial class Toasts
 {
     public const string AppId = "SylaRio.Astrid";
 
-    [LibraryImport("shell32.dll", StringMarshalling = StringMarshalling.Utf16, EntryPoint = "SetCurrentProcessExplicitAppUserModelID")]
-    private static partial int SetCurrentProcessExplicitAppUserModelID(string appId);
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode, EntryPoint = "SetCurrentProcessExplicitAppUserModelID")]
+    private static extern int SetCurrentProcessExplicitAppUserModelID(string appId);
 
     /// <summary>Register once at start-up: a Start menu shortcut (the anchor Windows requires for toast delivery from an unpacked app) carrying the ids Astrid presents notifications under, and the same ids on the app.</summary>
     public static void Register()

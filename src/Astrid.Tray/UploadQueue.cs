@@ -48,7 +48,7 @@ internal sealed class UploadQueue : IDisposable
 
     /// <summary>When a folder was last fully read, and which files it showed then.</summary>
     public DateTime? LastScan(string folder) => _ledger.LastScan(folder);
-    public IReadOnlySet<string>? LastSeen(string folder) => _ledger.LastSeen(folder);
+    public HashSet<string>? LastSeen(string folder) => _ledger.LastSeen(folder);
 
     public void MarkScanned(string folder, DateTime atUtc, IEnumerable<string>? seen = null)
         => _ledger.MarkScanned(folder, atUtc, seen);
@@ -146,7 +146,7 @@ internal sealed class UploadQueue : IDisposable
     {
         try
         {
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream));
         }
         catch (IOException)
@@ -266,7 +266,7 @@ internal sealed class UploadQueue : IDisposable
             }
         }
 
-        public IReadOnlySet<string>? LastSeen(string folder)
+        public HashSet<string>? LastSeen(string folder)
         {
             lock (_gate)
                 return _data.Seen.TryGetValue(folder.ToLowerInvariant(), out var names)
