@@ -578,7 +578,8 @@ sealed class TrayContext : ApplicationContext
 
         var text = "Astrid" + (detail.Length > 0 ? $" · {detail}" : "")
                  + (_unread ? "\n" + Strings.T("New message") : "");
-        _icon.Text = text.Length > 127 ? text[..127] : text;
+        // .NET Framework's NotifyIcon refuses more than 63 characters (newer .NET takes 127).
+        _icon.Text = text.Length > 63 ? text[..63] : text;
     }
 
     Task ReportPresenceAsync() => Safe(() => _api.ReportPresenceAsync((int)Native.IdleSeconds(), _locked));

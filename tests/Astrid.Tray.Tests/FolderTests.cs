@@ -19,10 +19,8 @@ public class FolderTests
     static string Part(string value) => $"\r\n\r\n{value}\r\n";
 
     /// <summary>The upload bodies that carry this text.</summary>
-    static string[] Sent(FakeAstrid server, string text)
-    {
-        lock (server.Requests) return [.. server.Requests.Where(r => r.Path == "api/documents" && r.Body.Contains(text)).Select(r => r.Body)];
-    }
+    static string[] Sent(FakeAstrid server, string text) =>
+        [.. server.Requests.Where(r => r.Path == "api/documents" && r.Body.Contains(text)).Select(r => r.Body)];
 
     /// <summary>A queue whose uploads the server answers by their body; null is "received".</summary>
     static UploadQueue Queue(FakeAstrid server, Func<string, (int, string)?>? answer = null)

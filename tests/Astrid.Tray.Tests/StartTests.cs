@@ -7,9 +7,9 @@ public class StartTests
 {
     const string Me = "{\"user\":{\"id\":7,\"isOwner\":true},\"language\":null}";
 
-    static void On(Control form, Action action) => form.Invoke(action);
+    static void On(Control form, Action action) => Ui.Run(action);
 
-    static TextBox Box(Form form, int index) => (TextBox)form.Invoke(() => Ui.All(form).OfType<TextBox>().ElementAt(index));
+    static TextBox Box(Form form, int index) => Ui.Run(() => Ui.All(form).OfType<TextBox>().ElementAt(index));
 
     static void Click(Form form, string text) => On(form, () =>
     {
@@ -73,6 +73,7 @@ public class StartTests
         Click(setup, "Connect");
 
         Assert.True(main.Wait(15_000));
+        Tray.Forget();
         Assert.Equal("fresh", astrid.Last("api/auth/sign-out").Token);
         Assert.Equal("second", TrayConfig.Load()!.AccessToken);
         var restarted = Directory.GetDirectories("/proc").Select(d => (Pid: Path.GetFileName(d), Line: Try(() => File.ReadAllText(d + "/cmdline"))))

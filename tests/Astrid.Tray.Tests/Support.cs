@@ -49,8 +49,13 @@ static class Ui
             marshal = new Control();
             marshal.CreateControl();
             ready.Set();
-            // Program.Main runs here too, and the end of its loop ends this one: start it again.
-            while (true) Application.Run();
+            // Program.Main runs here too, and the end of its loop ends this one and takes the thread's
+            // synchronization context with it: start both again.
+            while (true)
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Application.Run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -58,7 +63,14 @@ static class Ui
         return marshal!;
     }
 
-    public static T Run<T>(Func<T> work) => (T)Marshal.Invoke(work);
+    /// <summary>Work on the UI thread; a thread that doesn't answer fails the test rather than hanging the run.</summary>
+    public static T Run<T>(Func<T> work)
+    {
+        if (!Marshal.InvokeRequired) return work();
+        var call = Marshal.BeginInvoke(work);
+        Assert.True(call.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the UI thread is stuck");
+        return (T)Marshal.EndInvoke(call);
+    }
 
     /// <summary>Program.Main on this thread, as a user starts it; the event is set when it returns.</summary>
     public static ManualResetEventSlim Launch(params string[] args)
@@ -71,7 +83,7 @@ static class Ui
         });
         return returned;
     }
-    public static void Run(Action work) => Marshal.Invoke(work);
+    public static void Run(Action work) => Run(() => { work(); return 0; });
 
     /// <summary>Waits, asking on the UI thread, until the condition holds.</summary>
     public static void Until(Func<bool> condition, int seconds = 15, [CallerLineNumber] int line = 0)
@@ -86,20 +98,19 @@ static class Ui
 
     public static T? Open<T>() where T : Form => Run(() => Application.OpenForms.OfType<T>().FirstOrDefault());
 
-    /// <summary>The first visible control of that type under a form, with that text when one is given; asked on the
-    /// form's own thread, which for the program's own start is not this one.</summary>
+    /// <summary>The first visible control of that type under a form, with that text when one is given.</summary>
     public static T? Find<T>(Control parent, string? text = null) where T : Control =>
-        (T?)parent.Invoke(() => All(parent).OfType<T>().FirstOrDefault(c => c.Visible && (text is null || c.Text == text)));
+        Run(() => All(parent).OfType<T>().FirstOrDefault(c => c.Visible && (text is null || c.Text == text)));
 
     public static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     /// <summary>What the WebView2 stand-in shows of the page: its address and each message posted to it.</summary>
-    public static string Page(Form popup) => (string)popup.Invoke(() => All(popup).OfType<Label>().First().Text);
+    public static string Page(Form popup) => Run(() => All(popup).OfType<Label>().First().Text);
 
     /// <summary>A line typed into the stand-in's box, as the page would post it; Mono's SendKeys needs a window
     /// manager, so this is the box's own key handling.</summary>
-    public static void PageSays(Form popup, string text) => popup.Invoke(() =>
+    public static void PageSays(Form popup, string text) => Run(() =>
     {
         var box = All(popup).OfType<TextBox>().First();
         box.Text = text;
@@ -127,17 +138,19 @@ sealed class FakeAstrid : IDisposable
 
     public string Url { get; }
 
-    /// <summary>Method and path with query, body as text; newest last.</summary>
-    public List<(string Method, string Path, string Body, string? Token)> Requests { get; } = [];
+    readonly List<(string Method, string Path, string Body, string? Token)> _requests = [];
+
+    /// <summary>Method and path with query, body as text; newest last. A copy, as the server adds on its own thread.</summary>
+    public List<(string Method, string Path, string Body, string? Token)> Requests { get { lock (_requests) return [.. _requests]; } }
 
     /// <summary>Method and path to status and JSON; null falls back to 200 and "{}".</summary>
     public Func<string, string, (int Status, string Json)?> Answer { get; set; } = (_, _) => null;
 
     public int Streams { get { lock (_streams) return _streams.Count; } }
 
-    public bool Saw(string method, string path) { lock (Requests) return Requests.Any(r => r.Method == method && r.Path.StartsWith(path)); }
+    public bool Saw(string method, string path) => Requests.Any(r => r.Method == method && r.Path.StartsWith(path));
 
-    public (string Method, string Path, string Body, string? Token) Last(string path) { lock (Requests) return Requests.Last(r => r.Path.StartsWith(path)); }
+    public (string Method, string Path, string Body, string? Token) Last(string path) => Requests.Last(r => r.Path.StartsWith(path));
 
     /// <summary>An event to every open api/events stream.</summary>
     public void Send(string name, string json)
@@ -171,7 +184,7 @@ sealed class FakeAstrid : IDisposable
             var request = context.Request;
             var body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
             var path = request.Url!.PathAndQuery.TrimStart('/');
-            lock (Requests) Requests.Add((request.HttpMethod, path, body, request.Headers["Authorization"]?.Replace("Bearer ", "")));
+            lock (_requests) _requests.Add((request.HttpMethod, path, body, request.Headers["Authorization"]?.Replace("Bearer ", "")));
 
             var answer = Answer(request.HttpMethod, path);
             if (answer is null && path.StartsWith("api/events"))
@@ -236,7 +249,10 @@ sealed class Tray : IDisposable
         // Once only, as Quit does it.
         if (!Field<HotkeyWindow>("_hotkey").IsDisposed) Ui.Run(Context.ExitThread);
         Astrid.Dispose();
-        // The toolkit's activation event is static: a later tray must not be answered by this one.
-        typeof(Microsoft.Toolkit.Uwp.Notifications.ToastNotificationManagerCompat).GetField("OnActivated", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        Forget();
     }
+
+    /// <summary>The toolkit's activation event is static: a later tray must not be answered by an ended one.</summary>
+    public static void Forget() =>
+        typeof(Microsoft.Toolkit.Uwp.Notifications.ToastNotificationManagerCompat).GetField("OnActivated", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 }
