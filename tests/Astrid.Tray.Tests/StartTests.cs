@@ -5,17 +5,14 @@ namespace Astrid.Tray.Tests;
 /// <summary>Jobs 1 to 4: the start, the sign-in by code and by token, and Settings' restart.</summary>
 public class StartTests
 {
-    const string Me = "{\"user\":{\"id\":7,\"isOwner\":true},\"language\":null}";
-
-    static void On(Control form, Action action) => Ui.Run(action);
-
     static TextBox Box(Form form, int index) => Ui.Run(() => Ui.All(form).OfType<TextBox>().ElementAt(index));
 
-    static void Click(Form form, string text) => On(form, () =>
+    static void Click(Form form, string text) => Ui.Run(() =>
     {
-        if (Ui.Find<Control>(form, text) is Button button) button.PerformClick();
-        else typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(Ui.Find<LinkLabel>(form, text), [new LinkLabelLinkClickedEventArgs(Ui.Find<LinkLabel>(form, text)!.Links[0])]);
+        var control = Ui.Find<Control>(form, text);
+        if (control is Button button) button.PerformClick();
+        else if (control is LinkLabel link) typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
     });
 
     [Fact]
@@ -26,7 +23,7 @@ public class StartTests
         {
             "api/auth/verify" => (200, "{\"token\":\"fresh\"}"),
             "api/me" when astrid.Last("api/me").Token == "refused" => (401, "{\"error\":\"signed-out\"}"),
-            "api/me" => (200, Me),
+            "api/me" => (200, Tray.Me),
             _ => null,
         };
         File.Delete(Path.Combine(TrayConfig.Folder, "tray.json"));
@@ -35,15 +32,15 @@ public class StartTests
         var main = Ui.Launch();
         Ui.Until(() => Ui.Open<SetupForm>() is { IsHandleCreated: true, Visible: true });
         var setup = Ui.Open<SetupForm>()!;
-        On(setup, () => { Box(setup, 0).Text = astrid.Url; Box(setup, 1).Text = "ann@example.dk"; });
+        Ui.Run(() => { Box(setup, 0).Text = astrid.Url; Box(setup, 1).Text = "ann@example.dk"; });
         Click(setup, "Send me a code");
         Ui.Until(() => Box(setup, 2).Visible);
         Assert.Contains("ann@example.dk", astrid.Last("api/auth/request-code").Body);
 
-        On(setup, () => Box(setup, 2).Text = "12345");
+        Ui.Run(() => Box(setup, 2).Text = "12345");
         Click(setup, "Sign in");
         Ui.Until(() => Ui.Find<Label>(setup, "Type the 6 digits from the mail.") is not null);
-        On(setup, () => Box(setup, 2).Text = "123 456");
+        Ui.Run(() => Box(setup, 2).Text = "123 456");
         Click(setup, "Sign in");
 
         // Checked, saved, and the tray starts on it.
@@ -66,10 +63,10 @@ public class StartTests
         Ui.Until(() => Ui.Open<SetupForm>() is { IsHandleCreated: true, Visible: true });
         setup = Ui.Open<SetupForm>()!;
         Click(setup, "Use an access token instead");
-        On(setup, () => Box(setup, 3).Text = "refused");
+        Ui.Run(() => Box(setup, 3).Text = "refused");
         Click(setup, "Connect");
         Ui.Until(() => Ui.Find<Label>(setup, "The server didn't accept that token.") is not null);
-        On(setup, () => Box(setup, 3).Text = "second");
+        Ui.Run(() => Box(setup, 3).Text = "second");
         Click(setup, "Connect");
 
         Assert.True(main.Wait(15_000));
