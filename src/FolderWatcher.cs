@@ -4,7 +4,7 @@ namespace Astrid.Tray;
 /// Feeds the upload queue from the folders where papers turn up: everything put into the drop folder, and
 /// new documents in Downloads. Watcher events come on pool threads; the queue takes them from any thread.
 /// </summary>
-internal sealed class FolderWatcher(UploadQueue uploads, FolderSettings settings) : IDisposable
+internal sealed class FolderWatcher : IDisposable
 {
     /// <summary>What counts as a document in Downloads and in an import: PDFs, photos, Word and Excel files,
     /// as the import dialog tells the user. A browser's .crdownload or .part isn't one; its rename is.</summary>
@@ -14,10 +14,17 @@ internal sealed class FolderWatcher(UploadQueue uploads, FolderSettings settings
     private static readonly string Downloads =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
 
+    private readonly UploadQueue _uploads;
     private readonly List<FileSystemWatcher> _watchers = [];
 
+    public FolderWatcher(UploadQueue uploads, FolderSettings settings)
+    {
+        _uploads = uploads;
+        Settings = settings;
+    }
+
     /// <summary>The settings in force.</summary>
-    public FolderSettings Settings { get; private set; } = settings;
+    public FolderSettings Settings { get; private set; }
 
     /// <summary>Saves the user's choice and watches by it at once.</summary>
     public void Apply(FolderSettings settings)
@@ -41,18 +48,19 @@ internal sealed class FolderWatcher(UploadQueue uploads, FolderSettings settings
         Directory.CreateDirectory(Downloads);
         Watch(Downloads, false, Download);
 
-        // Only what arrived since the last read. The first read records what's there and sends none of
-        // it, so years of old downloads don't go up.
-        var (last, seen) = (uploads.LastScan(Downloads), uploads.LastSeen(Downloads));
+        // Only what arrived since the last read: a name it didn't see, whatever the file's time (a copy or an
+        // unzip keeps an old one); the time only where no names were kept. The first read records what's there
+        // and sends none of it, so years of old downloads don't go up.
+        var (last, seen) = (_uploads.LastScan(Downloads), _uploads.LastSeen(Downloads));
         var now = DateTime.UtcNow;
         var names = new List<string>();
         foreach (var file in Directory.EnumerateFiles(Downloads))
         {
             names.Add(Path.GetFileName(file));
-            if (last is not null && seen?.Contains(Path.GetFileName(file)) != true && File.GetLastWriteTimeUtc(file) > last)
+            if (last is not null && (seen is null ? File.GetLastWriteTimeUtc(file) > last : !seen.Contains(Path.GetFileName(file))))
                 Download(file);
         }
-        uploads.MarkScanned(Downloads, now, names);
+        _uploads.MarkScanned(Downloads, now, names);
     }
 
     /// <summary>A path under root as the server takes it: '/' between the parts.</summary>
@@ -89,13 +97,13 @@ internal sealed class FolderWatcher(UploadQueue uploads, FolderSettings settings
         if (Directory.Exists(path))
             foreach (var entry in Directory.EnumerateFileSystemEntries(path)) Drop(drop, entry);
         else if (File.Exists(path))
-            uploads.Enqueue(new PendingUpload(path, DocumentSources.Drop, relative.Contains('/') ? relative : null!, MoveWhenDone: true));
+            _uploads.Enqueue(new PendingUpload(path, DocumentSources.Drop, relative.Contains('/') ? relative : null, MoveWhenDone: true));
     }
 
     private void Download(string path)
     {
         if (Documents.Contains(Path.GetExtension(path)) && File.Exists(path))
-            uploads.Enqueue(new PendingUpload(path, DocumentSources.Downloads, null!, MoveWhenDone: false));
+            _uploads.Enqueue(new PendingUpload(path, DocumentSources.Downloads, null, MoveWhenDone: false));
     }
 
     public void Dispose()

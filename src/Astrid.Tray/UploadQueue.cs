@@ -13,7 +13,7 @@ namespace Astrid.Tray;
 internal sealed record PendingUpload(
     string Path,
     string Source,
-    string RelativePath,
+    string? RelativePath,
     bool MoveWhenDone);
 
 internal sealed class UploadQueue : IDisposable
