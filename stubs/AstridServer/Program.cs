@@ -117,7 +117,7 @@ app.MapPost("/api/documents", async (HttpContext c) =>
     var doc = new Doc(id, u.Id, earlier is not null ? "ignored" : folder is null ? "needs_review" : "filed", folder,
         form["source"].ToString(), Path.GetFileNameWithoutExtension(file.FileName), file.FileName, file.FileName,
         $"{c.Request.Scheme}://{c.Request.Host}/app/?doc={id}",
-        earlier is null ? null : $"The same file as document {earlier.Id} ({earlier.OriginalName}), filed before.") { Hash = hash, Bytes = bytes };
+        earlier is null ? null : $"The same file as document {earlier.Id} ({earlier.OriginalName}), filed before.") { Hash = hash };
     docs.Add(doc);
     Console.WriteLine($"document {id} from {u.Email}: {doc.OriginalName}, {doc.Status}");
     c.Response.OnCompleted(() => { Send(u, "document", doc); return Task.CompletedTask; });
@@ -146,16 +146,11 @@ app.MapGet("/api/nudges/unseen", (HttpContext c) => Results.Json(Me(c).Nudges.Va
 
 app.MapPost("/api/desktop/presence", (HttpContext c, Presence p) =>
 {
-    Me(c).Presence = p;
     Console.WriteLine($"presence {Me(c).Email}: idle {p.IdleSeconds} s, locked {p.Locked}");
     return Results.Ok();
 });
 
 app.MapGet("/api/today", (HttpContext c) => Results.Json(Today(Me(c))));
-
-app.MapGet("/app/{**rest}", (HttpContext c) => Results.Content(
-    $"<!doctype html><title>Astrid</title><h1>Astrid (stand-in)</h1><p>{System.Net.WebUtility.HtmlEncode(c.Request.Path + c.Request.QueryString)}</p>",
-    "text/html"));
 
 new Thread(() =>
 {
@@ -273,7 +268,6 @@ record Doc(long Id, long ImportedByUserId, string Status, string? Folder, string
     public string? AccountantStatus { get; set; }
     public bool IsMailCopy => false;
     public string Hash = "";
-    public byte[] Bytes = [];
 }
 
 sealed class User
@@ -284,7 +278,6 @@ sealed class User
     public string? Language;
     public int WaterMl;
     public int? GoalMl;
-    public Presence? Presence;
     public Dictionary<long, Nudge> Nudges = [];
     public ConcurrentDictionary<Channel<string>, string> Streams = new();
 }
