@@ -2,8 +2,8 @@ using static System.IO.Path;
 
 namespace Astrid.Tray.Tests;
 
-/// <summary>Each through a real UploadQueue and ApiClient to a FakeAstrid. Every file has content of its own,
-/// so the ledger of what was sent before doesn't hold it back.</summary>
+/// <summary>Each through a real UploadQueue and ApiClient to a FakeAstrid, the drop folder and Downloads through the
+/// tray that starts them. Every file has content of its own, so the ledger of what was sent before doesn't hold it back.</summary>
 public class FolderTests
 {
     static string Folder() => Directory.CreateDirectory(Combine(Isolation.Root, Guid.NewGuid().ToString("N"))).FullName;
@@ -22,86 +22,94 @@ public class FolderTests
     static string[] Sent(FakeAstrid server, string text) =>
         [.. server.Requests.Where(r => r.Path == "api/documents" && r.Body.Contains(text)).Select(r => r.Body)];
 
+    const string Received = """{"documents":[{"status":"received"}]}""";
+
     /// <summary>A queue whose uploads the server answers by their body; null is "received".</summary>
     static UploadQueue Queue(FakeAstrid server, Func<string, (int, string)?>? answer = null)
     {
-        server.Answer = (_, path) => path == "api/documents"
-            ? answer?.Invoke(server.Last(path).Body) ?? (200, """{"documents":[{"status":"received"}]}""")
-            : null;
+        server.Answer = (_, path) => path == "api/documents" ? answer?.Invoke(server.Last(path).Body) ?? (200, Received) : null;
         return new UploadQueue(new ApiClient(new TrayConfig(server.Url, "token")));
     }
 
-    static FolderWatcher Watch(UploadQueue queue, string drop, bool downloads = false)
+    static FolderWatcher Watch(UploadQueue queue, string drop)
     {
-        var watcher = new FolderWatcher(queue, new FolderSettings(drop, downloads));
+        var watcher = new FolderWatcher(queue, new FolderSettings(drop, false));
         watcher.Start();
         return watcher;
     }
 
+    /// <summary>The drop folder the tray watches: what is in it at the start and what comes later goes up and is filed
+    /// away, a folder put in keeps its path, and a refused file is told in a toast.</summary>
     [Fact]
-    public void Drop_folder_sends_what_is_put_in_and_files_it_away()
+    public void TraySendsTheDropFolderAndFilesItAway()
     {
-        using var server = new FakeAstrid();
-        using var queue = Queue(server, body => body.Contains("note.txt") ? (200, """{"documents":[{"status":"rejected","error":"No"}]}""") : null);
-        var drop = Folder();
+        var drop = Isolation.Inbox;
         var loose = Write(Combine(drop, "loose.pdf"));   // came while the tray wasn't running
         var filed = Write(Combine(drop, "Taxes", "Filed", "old.pdf"));
         var outside = Folder();
         var nested = Write(Combine(outside, "Taxes 2024", "Q1", "a.pdf"));
+        Tray? tray = null;
+        using var _ = tray = new Tray((_, path) => path != "api/documents" ? null
+            : tray?.Astrid.Last(path).Body.Contains("note.txt") == true ? (200, """{"documents":[{"status":"rejected","error":"No"}]}""") : (200, Received));
 
-        using var watcher = Watch(queue, drop);
         Directory.Move(Combine(outside, "Taxes 2024"), Combine(drop, "Taxes 2024"));
         Write(Combine(drop, "note.txt"));
 
         Ui.Until(() => File.Exists(Combine(drop, "Filed", "loose.pdf"))
             && File.Exists(Combine(drop, "Taxes 2024", "Q1", "Filed", "a.pdf"))
             && File.Exists(Combine(drop, "Not readable", "note.txt")), 40);
-        var body = Sent(server, loose).Single();
+        var body = Sent(tray.Astrid, loose).Single();
         Assert.Contains(Part("drop"), body);
         Assert.DoesNotContain("name=path", body);   // a loose file has no path
-        Assert.Contains(Part("Taxes 2024/Q1/a.pdf"), Sent(server, nested).Single());
-        Assert.Empty(Sent(server, filed));
+        Assert.Contains(Part("Taxes 2024/Q1/a.pdf"), Sent(tray.Astrid, nested).Single());
+        Assert.Empty(Sent(tray.Astrid, filed));
+        Ui.Until(() => TrayTests.Toasts().Any(t => TrayTests.Text(t) == "Astrid couldn't take note.txt\nNo\n×"));
     }
 
+    /// <summary>Watch Downloads, switched from the tray's menu and saved: its first read sends nothing, a document that
+    /// comes then is sent and left there, and one copied in while it was off (an old file time) is sent when it's on.</summary>
     [Fact]
-    public void Downloads_sends_only_documents_that_arrive_after_a_first_read()
+    public void TrayWatchesDownloadsWhileTheMenuSaysSo()
     {
-        File.Delete(Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astrid", "uploads.json"));
         var downloads = Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         var name = Combine(downloads, "astrid-test-" + Guid.NewGuid().ToString("N"));
-        using var server = new FakeAstrid();
-        using var queue = Queue(server);
+        using var tray = new Tray((_, path) => path == "api/documents" ? (200, Received) : null);
+        void Switch(bool on)
+        {
+            tray.Click("Watch Downloads for documents");
+            Assert.Equal(on, FolderSettings.Load().WatchDownloads);
+        }
         try
         {
             var old = Write(name + "-old.pdf");
-            using var watcher = Watch(queue, Folder(), downloads: true);
+            Switch(on: true);
 
             var text = Write(name + ".txt");
             var fresh = Write(name + ".pdf.crdownload");
             File.Move(name + ".pdf.crdownload", name + ".pdf");
-            Ui.Until(() => Sent(server, fresh).Length == 1);
-            Assert.Contains(Part("downloads"), Sent(server, fresh)[0]);
+            Ui.Until(() => Sent(tray.Astrid, fresh).Length == 1);
+            Assert.Contains(Part("downloads"), Sent(tray.Astrid, fresh)[0]);
             Assert.True(File.Exists(name + ".pdf"));
-            Assert.Empty(Sent(server, old));   // queued before the fresh one, had the first read queued it
-            Assert.Empty(Sent(server, text));
+            Assert.Empty(Sent(tray.Astrid, old));   // queued before the fresh one, had the first read queued it
+            Assert.Empty(Sent(tray.Astrid, text));
 
-            // Off, saved, and on again: what came meanwhile is read then.
-            watcher.Apply(watcher.Settings with { WatchDownloads = false });
-            Assert.Equal(watcher.Settings, FolderSettings.Load());
+            Switch(on: false);
             var meanwhile = Write(name + "-meanwhile.jpg");
+            File.SetLastWriteTimeUtc(name + "-meanwhile.jpg", new DateTime(2020, 1, 1));
             Thread.Sleep(3000);
-            Assert.Empty(Sent(server, meanwhile));
-            watcher.Apply(watcher.Settings with { WatchDownloads = true });
-            Ui.Until(() => Sent(server, meanwhile).Length == 1);
+            Assert.Empty(Sent(tray.Astrid, meanwhile));
+            Switch(on: true);
+            Ui.Until(() => Sent(tray.Astrid, meanwhile).Length == 1);
         }
         finally
         {
+            new FolderSettings(Isolation.Inbox, WatchDownloads: false).Save();
             foreach (var file in Directory.GetFiles(downloads, GetFileName(name) + "*")) File.Delete(file);
         }
     }
 
     [Fact]
-    public void Import_queues_every_document_below_with_its_path()
+    public void ImportQueuesEveryDocumentBelowWithItsPath()
     {
         using var server = new FakeAstrid();
         using var queue = Queue(server);
@@ -121,7 +129,7 @@ public class FolderTests
 
     /// <summary>Waits out the queue's one-minute retry once.</summary>
     [Fact]
-    public void Queue_sends_content_once_retries_later_and_imports_again()
+    public void QueueSendsContentOnceRetriesLaterAndImportsAgain()
     {
         using var server = new FakeAstrid();
         var later = Guid.NewGuid().ToString("N");

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace Astrid.Tray.Tests;
 
-/// <summary>Jobs 1 to 4: the start, the sign-in by code and by token, and Settings' restart.</summary>
+/// <summary>The start, the sign-in by code and by token, and Settings' restart.</summary>
 public class StartTests
 {
     static TextBox Box(Form form, int index) => Ui.Run(() => Ui.All(form).OfType<TextBox>().ElementAt(index));
@@ -74,7 +74,7 @@ public class StartTests
         Assert.Equal("fresh", astrid.Last("api/auth/sign-out").Token);
         Assert.Equal("second", TrayConfig.Load()!.AccessToken);
         var restarted = Directory.GetDirectories("/proc").Select(d => (Pid: Path.GetFileName(d), Line: Try(() => File.ReadAllText(d + "/cmdline"))))
-            .Single(p => p.Line.Contains("Astrid.Tray.exe\0--restart"));
+            .Single(p => p.Line.Contains(typeof(Program).Assembly.Location + "\0--restart"));
         Process(restarted.Pid).Kill();
         Assert.DoesNotContain("--offer-lock", restarted.Line);
     }

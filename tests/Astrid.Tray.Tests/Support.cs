@@ -24,13 +24,16 @@ static class Isolation
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "astrid-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>The drop folder of every tray the tests start.</summary>
+    public static readonly string Inbox = Path.Combine(Root, "inbox");
+
     [ModuleInitializer]
     public static void Set()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         // The trays the tests start drop into a folder of their own and leave the user's Downloads alone.
-        new FolderSettings(Path.Combine(Root, "inbox"), WatchDownloads: false).Save();
+        new FolderSettings(Inbox, WatchDownloads: false).Save();
     }
 }
 

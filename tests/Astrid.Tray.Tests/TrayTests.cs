@@ -6,12 +6,12 @@ namespace Astrid.Tray.Tests;
 /// <summary>The jobs that run through TrayContext once it has started.</summary>
 public class TrayTests
 {
-    static ToastWindow[] Toasts() => Ui.Run(() => Application.OpenForms.OfType<ToastWindow>().ToArray());
+    internal static ToastWindow[] Toasts() => Ui.Run(() => Application.OpenForms.OfType<ToastWindow>().ToArray());
 
     static ToastWindow Toast(string title) => Toasts().First(t => Text(t).StartsWith(title));
 
     /// <summary>A toast's texts, then its buttons' (the close box last), one a line.</summary>
-    static string Text(Form toast) => Ui.Run(() => string.Join("\n", Ui.All(toast).Select(c => c.Text)));
+    internal static string Text(Form toast) => Ui.Run(() => string.Join("\n", Ui.All(toast).Select(c => c.Text)));
 
     static void Press(Form toast, string button) => Ui.Run(() => Ui.Find<Button>(toast, button)!.PerformClick());
 
@@ -21,7 +21,7 @@ public class TrayTests
     static string Nudge(int id, bool toast = true) =>
         $"{{\"messageId\":{id},\"title\":\"Nudge {id}\",\"text\":\"Water?\",\"toast\":{(toast ? "true" : "false")},\"quickReplies\":["
         + string.Join(",", Enumerable.Range(0, 6).Select(i => $"{{\"index\":{i},\"label\":\"R{i}\"}}")) + "]}";
-    /// <summary>Job 20 and 21: WM_HOTKEY to the hotkey's window toggles the chat; Quit ends it all.</summary>
+    /// <summary>The global hotkey and Quit: WM_HOTKEY to the hotkey's window toggles the chat; Quit ends it all.</summary>
     [Fact]
     public void HotkeyTogglesTheChatAndQuitEndsTheTray()
     {
@@ -42,7 +42,7 @@ public class TrayTests
         Assert.Empty(Toasts());
     }
 
-    /// <summary>Job 5: after a drop it tries again after 2 s, then 4 s; Reconnect() goes at once.</summary>
+    /// <summary>Live events: after a drop it tries again after 2 s, then 4 s; Reconnect() goes at once.</summary>
     [Fact]
     public void EventsReconnectAfterAWaitThatGrowsAndAtOnceOnReconnect()
     {
@@ -62,8 +62,8 @@ public class TrayTests
         Assert.True((DateTime.UtcNow - start).TotalSeconds < 2);
     }
 
-    /// <summary>Jobs 6, 7 and 15: a nudge sets the dot and the tooltip's line and shows a toast with five of its
-    /// replies; each reply's outcome, a click on the body and a dismissal.</summary>
+    /// <summary>Nudges, quick replies and the tooltip: a nudge sets the dot and the tooltip's line and shows a toast
+    /// with five of its replies; each reply's outcome, a click on the body and a dismissal.</summary>
     [Fact]
     public void NudgesShowToastsWhoseRepliesAndClicksReachTheServer()
     {
@@ -116,7 +116,7 @@ public class TrayTests
         return System.Text.Json.JsonSerializer.Serialize(doc);
     }
 
-    /// <summary>Job 8: each kind of document toast once, with Open; archived, others' and chat documents passed over.</summary>
+    /// <summary>Document toasts: each kind once, with Open; archived, others' and chat documents passed over.</summary>
     [Fact]
     public void DocumentsShowEachToastOnce()
     {
@@ -143,8 +143,8 @@ public class TrayTests
         Assert.Contains($"launch=\"{tray.Astrid.Url}/app/?mail=7\"", content.Content.OuterXml);
     }
 
-    /// <summary>Jobs 14 and 15: presence in whole seconds on connect; the tooltip's water with and without a goal, cut
-    /// to the 63 characters net48's NotifyIcon takes.</summary>
+    /// <summary>Presence and the tooltip: presence in whole seconds on connect; the tooltip's water with and without
+    /// a goal, cut to the 63 characters net48's NotifyIcon takes.</summary>
     [Fact]
     public void TooltipFollowsTheDayAndPresenceIsReported()
     {
@@ -159,8 +159,8 @@ public class TrayTests
         Assert.Equal(63, tray.Tooltip.Length);
     }
 
-    /// <summary>Jobs 16 and 13: a locked refusal and a signed-out one told apart; the page's "unlocked" and the
-    /// toast's Sign in.</summary>
+    /// <summary>Refusals and the chat popup: a locked refusal and a signed-out one told apart; the page's "unlocked"
+    /// and the toast's Sign in.</summary>
     [Fact]
     public void RefusalsAreToldApartAndCleared()
     {
@@ -186,8 +186,8 @@ public class TrayTests
         Ui.Run(Ui.Open<SetupForm>()!.Close);
     }
 
-    /// <summary>Jobs 17 and 18: the language api/me names retranslates the menu and tooltip; Start with Windows
-    /// sets and removes the Run key's value.</summary>
+    /// <summary>Language and Start with Windows: the language api/me names retranslates the menu and tooltip; Start
+    /// with Windows sets and removes the Run key's value.</summary>
     [Fact]
     public void MenuFollowsTheLanguageAndStartsWithWindows()
     {
