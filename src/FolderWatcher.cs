@@ -56,8 +56,9 @@ internal sealed class FolderWatcher : IDisposable
         var names = new List<string>();
         foreach (var file in Directory.EnumerateFiles(Downloads))
         {
-            names.Add(Path.GetFileName(file));
-            if (last is not null && (seen is null ? File.GetLastWriteTimeUtc(file) > last : !seen.Contains(Path.GetFileName(file))))
+            var name = Path.GetFileName(file);
+            names.Add(name);
+            if (last is not null && (seen is null ? File.GetLastWriteTimeUtc(file) > last : !seen.Contains(name)))
                 Download(file);
         }
         _uploads.MarkScanned(Downloads, now, names);
