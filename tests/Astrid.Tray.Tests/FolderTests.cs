@@ -48,6 +48,7 @@ public class FolderTests
         var filed = Write(Combine(drop, "Taxes", "Filed", "old.pdf"));
         var outside = Folder();
         var nested = Write(Combine(outside, "Taxes 2024", "Q1", "a.pdf"));
+        // The tray sends loose.pdf from its constructor, so the answer may come before tray is set; note.txt comes after.
         Tray? tray = null;
         using var _ = tray = new Tray((_, path) => path != "api/documents" ? null
             : tray?.Astrid.Last(path).Body.Contains("note.txt") == true ? (200, """{"documents":[{"status":"rejected","error":"No"}]}""") : (200, Received));
