@@ -126,10 +126,13 @@ internal sealed class ApiClient : IDisposable
         if ((int)response.StatusCode >= 500 || response.StatusCode == HttpStatusCode.Unauthorized)
             return new UploadOutcome(false, Strings.T("The server answered {0}.", (int)response.StatusCode), TryLater: true);
 
-        var json = await response.Content.ReadFromJsonAsync<JsonElement>(Json);
+        // A refusal may come from a proxy on the way, with a page rather than JSON.
+        JsonElement json = default;
+        try { json = await response.Content.ReadFromJsonAsync<JsonElement>(Json); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
         if (!response.IsSuccessStatusCode)
         {
-            return new UploadOutcome(false, json.TryGetProperty("error", out var e)
+            return new UploadOutcome(false, json.ValueKind == JsonValueKind.Object && json.TryGetProperty("error", out var e)
                 ? e.GetString()
                 : Strings.T("The server answered {0}.", (int)response.StatusCode));
         }

@@ -128,19 +128,21 @@ public class FolderTests
         Assert.Contains(Part("Taxes/2024/May/c.xlsx"), Sent(server, c).Single());
     }
 
-    /// <summary>Waits out the queue's one-minute retry once.</summary>
+    /// <summary>Waits out the queue's one-minute retry once. A proxy's refusal is a page, not JSON.</summary>
     [Fact]
     public void QueueSendsContentOnceRetriesLaterAndImportsAgain()
     {
         using var server = new FakeAstrid();
-        var later = Guid.NewGuid().ToString("N");
-        using var queue = Queue(server, body => body.Contains(later) && Sent(server, later).Length == 1 ? (503, "{}") : null);
+        var (later, large) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+        using var queue = Queue(server, body => body.Contains(large) ? (413, "<html>Too large</html>")
+            : body.Contains(later) && Sent(server, later).Length == 1 ? (503, "{}") : null);
         var drop = Folder();
         using var watcher = Watch(queue, drop);
 
         Write(Combine(drop, "later.pdf"), later);
+        Write(Combine(drop, "large.pdf"), large);
         var once = Write(Combine(drop, "once.pdf"));
-        Ui.Until(() => File.Exists(Combine(drop, "Filed", "once.pdf")));
+        Ui.Until(() => File.Exists(Combine(drop, "Filed", "once.pdf")) && File.Exists(Combine(drop, "Not readable", "large.pdf")));
         Write(Combine(drop, "again.pdf"), once);
         Ui.Until(() => File.Exists(Combine(drop, "Filed", "again.pdf")));
         Assert.Single(Sent(server, once));
