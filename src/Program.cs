@@ -625,10 +625,12 @@ sealed class TrayContext : ApplicationContext
         try { await call(); } catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { Log.Info($"Server call failed: {ex.Message}"); }
     }
 
+    /// <summary>A copy, since a bitmap read from a stream needs that stream open for as long as it is drawn.</summary>
     static Bitmap LoadTrayImage()
     {
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("tray.png")!;
-        return new Bitmap(stream);
+        using var image = new Bitmap(stream);
+        return new Bitmap(image);
     }
 
     /// <summary>Sized to the tray's small-icon size, which already accounts for display scaling.</summary>
