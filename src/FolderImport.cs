@@ -9,7 +9,8 @@ internal static class FolderImport
     /// <returns>How many documents were queued, and how many other files were passed over.</returns>
     public static (int Files, int Skipped) Queue(UploadQueue uploads, string folder)
     {
-        var parent = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))!;
+        // A drive root has no parent and no name of its own: its paths start below it.
+        var parent = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar)) ?? folder;
         var (files, skipped) = (0, 0);
         foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
         {
