@@ -1,5 +1,4 @@
 using System.Globalization;
-using LockType = System.Threading.Lock;
 
 namespace Astrid.Tray;
 
@@ -13,11 +12,11 @@ namespace Astrid.Tray;
 /// </summary>
 internal static class Log
 {
-    private static readonly string File = Path.Combine(
+    private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Astrid", "tray.log");
 
-    private static readonly LockType Gate = new();
+    private static readonly Lock Gate = new();
 
     /// <summary>Record one line. A diagnostic that should never be the thing that throws.</summary>
     public static void Info(string message)
@@ -26,18 +25,18 @@ internal static class Log
         {
             lock (Gate)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
 
                 // Diagnostics, not an archive — rotate rather than keep a year of it.
-                var current = new FileInfo(File);
-                if (current is not null && current.Exists && current.Length > 1_000_000)
+                var current = new FileInfo(FilePath);
+                if (current.Exists && current.Length > 1_000_000)
                 {
-                    System.IO.File.Delete(File);
+                    File.Delete(FilePath);
                 }
 
                 // Invariant, so the timestamp reads the same whatever the user's culture.
                 var stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                System.IO.File.AppendAllText(File, $"{stamp} {message}{Environment.NewLine}");
+                File.AppendAllText(FilePath, $"{stamp} {message}{Environment.NewLine}");
             }
         }
         catch (IOException)
