@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Astrid.Tray;
 
-static partial class Native
+static class Native
 {
     [StructLayout(LayoutKind.Sequential)]
     struct LASTINPUTINFO
@@ -23,12 +23,9 @@ static partial class Native
         var info = new LASTINPUTINFO { StructSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
 
         if (!GetLastInputInfo(ref info))
-
             return 0;
 
-
         // GetTickCount wraps every 49 days, so the subtraction is done as an unchecked uint.
-
         return unchecked((uint)Environment.TickCount - info.Time) / 1000.0;
     }
 

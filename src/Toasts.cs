@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.UI.Notifications;
@@ -5,7 +6,7 @@ using Windows.UI.Notifications;
 namespace Astrid.Tray;
 
 /// <summary>Toast notifications for unpacked desktop apps, which Windows only delivers to an app it knows by id.</summary>
-internal static partial class Toasts
+internal static class Toasts
 {
     public const string AppId = "SylaRio.Astrid";
 
@@ -43,7 +44,7 @@ internal static partial class Toasts
     private static Guid? Activator()
     {
         // ToastNotificationManagerCompat keeps its class id in a private static field.
-        var field = typeof(ToastNotificationManagerCompat).GetField("_clsid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var field = typeof(ToastNotificationManagerCompat).GetField("_clsid", BindingFlags.NonPublic | BindingFlags.Static);
         if (field?.GetValue(null) is string clsid && Guid.TryParse(clsid, out var guid))
             return guid;
         Log.Info("Notification activator not found; buttons on notifications won't work");
@@ -76,7 +77,7 @@ internal static partial class Toasts
         {
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astrid", "notification-icon.png");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("tray.png");
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("tray.png");
             if (stream is null)
                 return null;
             using var file = File.Create(path);
