@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Threading;
+using System.Text.Json;
 using Microsoft.Win32;
 using Windows.UI.Notifications;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Astrid.Tray;
 
 namespace Astrid.Tray;
 
@@ -78,7 +77,7 @@ sealed class TrayContext : ApplicationContext
     readonly FolderWatcher _folders;
     readonly HashSet<string> _documentToasts = [];
 
-    (long Id, bool IsAdmin)? _me;
+    (long Id, bool IsOwner)? _me;
     PopupForm? _popup;
     bool _offerLock;
     bool _locked;
@@ -278,7 +277,7 @@ sealed class TrayContext : ApplicationContext
         UpdateTooltip();
     }
 
-    async void OnEvent(string name, System.Text.Json.JsonElement data)
+    async void OnEvent(string name, JsonElement data)
     {
         try
         {
@@ -304,7 +303,7 @@ sealed class TrayContext : ApplicationContext
     }
 
     /// <summary>Title and text in full and up to five buttons for the quick replies.</summary>
-    void ShowNudgeToast(System.Text.Json.JsonElement nudge)
+    void ShowNudgeToast(JsonElement nudge)
     {
         long messageId = nudge.GetProperty("messageId").GetInt64();
 
@@ -342,15 +341,15 @@ sealed class TrayContext : ApplicationContext
 
     /// <summary>Archived documents are passed over; otherwise the toast says where a document
     /// went or that it was sent to the accountant.</summary>
-    void ShowDocumentToast(System.Text.Json.JsonElement doc)
+    void ShowDocumentToast(JsonElement doc)
     {
         if (doc.GetProperty("mode").GetString() == "archive") return;
 
         // Documents filed for another account are not shown. Documents without an importer
-        // are shown to admins.
-        long? importedBy = doc.TryGetProperty("importedByUserId", out var by) && by.ValueKind == System.Text.Json.JsonValueKind.Number
+        // are shown to the owner.
+        long? importedBy = doc.TryGetProperty("importedByUserId", out var by) && by.ValueKind == JsonValueKind.Number
             ? by.GetInt64() : null;
-        if (_me is not { } self || (importedBy ?? (self.IsAdmin ? self.Id : -1)) != self.Id) return;
+        if (_me is not { } self || (importedBy ?? (self.IsOwner ? self.Id : -1)) != self.Id) return;
 
         long id = doc.GetProperty("id").GetInt64();
         string status = doc.GetProperty("status").GetString()!;
@@ -471,7 +470,7 @@ sealed class TrayContext : ApplicationContext
 
         _toasts.Remove(messageId);
 
-        if (args.TryGetValue("action", out var act) && act == "reply"
+        if (action == "reply"
             && args.TryGetValue("index", out var idx) && int.TryParse(idx, out var index))
         {
             var result = await _api.ReplyAsync(messageId, index);
@@ -559,7 +558,7 @@ sealed class TrayContext : ApplicationContext
     async Task RefreshTooltipAsync()
     {
         try { _summary = await _api.TodaySummaryAsync() ?? ""; }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or KeyNotFoundException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException)
         {
             // Deliberately specific: other errors are not reported as an unreachable server.
             _summary = Strings.T("can't reach the server");
