@@ -18,7 +18,7 @@ internal sealed class ApiClient : IDisposable
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public const string Product = "Astrid.Tray/1.0";
-    private const string UserAgent = "Astrid.Tray/1.0 (Windows)";
+    private const string UserAgent = Product + " (Windows)";
 
     private readonly HttpClient _http;
     private readonly HttpClient _uploads;
@@ -199,7 +199,7 @@ internal sealed class ApiClient : IDisposable
             : null;
     }
 
-    /// <summary>how is "balloon" or "banner", so the log can count which path actually delivers.</summary>
+    /// <summary>how is "toast" or "popup", so the log can count which path actually delivers.</summary>
     public Task MarkSeenAsync(long messageId, string how) =>
         _http.PostAsJsonAsync("api/nudges/seen", new { messageId, how });
 

@@ -13,7 +13,7 @@ internal static class Strings
     /// <summary>Raised when the tray's language changes.</summary>
     public static event Action? Changed;
 
-    public static void Adopt(string language)
+    public static void Adopt(string? language)
     {
         var next = language is "da" or "en" ? language : null;
         if (next is null || next == Language) return;
