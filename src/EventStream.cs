@@ -10,8 +10,8 @@ namespace Astrid.Tray;
 /// back and nobody should be waiting out whatever delay the last failed attempt had reached.</summary>
 internal sealed class EventStream : IDisposable
 {
-    private ApiClient _api;
-    private Control _ui;
+    private readonly ApiClient _api;
+    private readonly Control _ui;
 
     private readonly CancellationTokenSource _stop;
     private volatile CancellationTokenSource? _connection;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Astrid.Tray;
 
@@ -217,11 +218,11 @@ internal sealed class UploadQueue : IDisposable
             {
                 if (File.Exists(FilePath))
                 {
-                    var parsed = System.Text.Json.JsonSerializer.Deserialize<Stored>(File.ReadAllText(FilePath));
+                    var parsed = JsonSerializer.Deserialize<Stored>(File.ReadAllText(FilePath));
                     if (parsed is not null) ledger._data = parsed;
                 }
             }
-            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException)
+            catch (Exception ex) when (ex is IOException or JsonException)
             {
                 Log.Info($"Couldn't read {FilePath}: {ex.Message}");
             }
@@ -279,7 +280,7 @@ internal sealed class UploadQueue : IDisposable
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_data));
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(_data));
             }
             catch (IOException ex)
             {
